@@ -1041,16 +1041,6 @@ namespace DaldaRen
             this.r.RenderTransform = rotation;
             rotation.BeginAnimation(RotateTransform.AngleProperty, rotateAnimation);
 
-            // Update registry values if they're outdated!
-            try
-            {
-                this.keepRegistryUpToDate();
-            }
-            catch(Exception ex)
-            {
-                Console.WriteLine("Registry up to date failed: " + ex.Message);
-            }
-
             // setup variables to use globally
             this.args = Environment.GetCommandLineArgs();
 
@@ -1074,6 +1064,16 @@ namespace DaldaRen
             // change working directory
             Directory.SetCurrentDirectory(cwd);
             Environment.CurrentDirectory = cwd;
+
+            // Update registry values if they're outdated!
+            try
+            {
+                this.keepRegistryUpToDate();
+            }
+            catch(Exception ex)
+            {
+                Console.WriteLine("Registry up to date failed: " + ex.Message);
+            }
 
             // close all DaldaRen instances
             var processes = Process.GetProcessesByName("daldaren");
