@@ -454,9 +454,6 @@ namespace DaldaRen
                 }
             }
 
-            // download the changed files
-            bool downloadCompleted = this.updateFiles(downloadList, md5List, newFiles, totalData);
-
             // save last knowledge
             if (File.Exists(updatefile_remote))
             {
@@ -469,6 +466,9 @@ namespace DaldaRen
                 sw.WriteLine(line);
             }
             sw.Close();
+
+            // download the changed files
+            bool downloadCompleted = this.updateFiles(downloadList, md5List, newFiles, totalData);
 
             var t2 = DateTime.UtcNow - new DateTime(1970, 1, 1);
             int updateEnd = (int)t2.TotalSeconds;
