@@ -902,7 +902,9 @@ namespace DaldaRen
             {
                 string file = list[i];
 
-                if (file == "DaldaRen.exe")
+                if (file == "DaldaRen.exe" ||
+                    (!String.IsNullOrWhiteSpace(DaldaRen.Properties.Settings.Default.ignoreFiles) &&
+                    DaldaRen.Properties.Settings.Default.ignoreFiles.Contains(String.Format(";{0};", file))))
                 {
                     continue;
                 }
