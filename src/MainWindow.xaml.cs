@@ -376,7 +376,7 @@ namespace DaldaRen
                 }
                 else
                 {
-                    Application.Current.Shutdown();
+                    this.Dispatcher.Invoke(() => this.closeProg());
                 }
 
                 return;
@@ -519,7 +519,7 @@ namespace DaldaRen
             else
             {
                 this.failed = 2;
-                Application.Current.Shutdown();
+                this.Dispatcher.Invoke(() => this.closeProg());
             }
 
             return;
