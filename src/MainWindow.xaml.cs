@@ -1128,6 +1128,7 @@ namespace DaldaRen
 
                     // close ourselves
                     Application.Current.Shutdown();
+                    return;
                 }
             }
             else if (File.Exists("..\\RIK.exe"))
