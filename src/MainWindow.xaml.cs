@@ -1207,7 +1207,11 @@ namespace DaldaRen
                 {
                     this.r.Visibility = System.Windows.Visibility.Hidden;
 
-                    if (this.errors == 0)
+                    if (ev.Error != null)
+                    {
+                        this.status.Text = String.Format("Update failed: {0}", ev.Error.Message);
+                    }
+                    else if (this.errors == 0)
                     {
                         this.status.Text = "Updated successfully";
                     }
