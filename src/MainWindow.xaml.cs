@@ -589,6 +589,7 @@ namespace DaldaRen
             catch (Exception e)
             {
                 Failed_LaunchRikOrClose("Failed to communicate with gameportal.example");
+                throw;
             }
 
             string[] raw_tmp_remote = tmp_remote.Split(';');
