@@ -79,6 +79,7 @@ namespace DaldaRen
                 else
                 {
                     object o = key.GetValue("InstallLocation", "");
+                    key.Close();
                     if (o == null)
                     {
                         updateValues = true;
@@ -111,6 +112,7 @@ namespace DaldaRen
                     else
                     {
                         object o = key.GetValue(null, "");
+                        key.Close();
                         if (o == null)
                         {
                             updateValues = true;
@@ -197,15 +199,19 @@ namespace DaldaRen
                 key.SetValue(null, "ProjectRIK URI");
                 key.SetValue("URL Protocol", "");
                 key.SetValue("Content Type", "application/exe");
+                key.Close();
 
                 key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\RIK\DefaultIcon");
                 key.SetValue(null, ico);
+                key.Close();
 
                 key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\RIK\Shell");
                 key.SetValue(null, "open");
+                key.Close();
 
                 key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\RIK\shell\open\command");
                 key.SetValue(null, "\"" + exe + "\" \"%1\"");
+                key.Close();
 
 
                 string uninstall = Path.Combine(this.cwd, "Uninstall.exe");
