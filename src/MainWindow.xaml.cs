@@ -746,7 +746,7 @@ namespace DaldaRen
 
             WebClient wc = new WebClient();
             wc.DownloadProgressChanged += (sender, e) => webProgChanged(e.BytesReceived);
-            wc.DownloadFileCompleted += DownloadFileCallback2;
+            wc.DownloadFileCompleted += DownloadFileCallback;
 
             int downloaded = 0;
             for (int i = 0; i < list.Count; i++)
@@ -990,7 +990,7 @@ namespace DaldaRen
             return fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void DownloadFileCallback2(object sender, AsyncCompletedEventArgs e)
+        private void DownloadFileCallback(object sender, AsyncCompletedEventArgs e)
         {
             System.Console.WriteLine("=> Finished a download!");
             this.finishedDownloads++;
