@@ -748,12 +748,12 @@ namespace DaldaRen
             wc.DownloadProgressChanged += (sender, e) => webProgChanged(e.BytesReceived);
             wc.DownloadFileCompleted += DownloadFileCallback;
 
-            int downloaded = 0;
+            int downloadStep = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 string file = list[i];
 
-                downloaded = 0;
+                downloadStep = 0;
 
                 if (!String.IsNullOrWhiteSpace(DaldaRen.Properties.Settings.Default.ignoreFiles) &&
                     DaldaRen.Properties.Settings.Default.ignoreFiles.Contains(String.Format(";{0};", file)))
@@ -785,7 +785,7 @@ namespace DaldaRen
                     DaldaRenExe = false;
                 }
 
-                downloaded = 1;
+                downloadStep = 1;
                 try
                 {
                     if (!this.isInsideInstallDir(localDownloadPath))
@@ -795,7 +795,7 @@ namespace DaldaRen
 
                     string localDirName = Path.GetDirectoryName(localDownloadPath);
 
-                    downloaded = 2;
+                    downloadStep = 2;
 
                     // create the directory we're going to write to
                     // sometimes the directory doesn't exist, resulting in an 'could not find file..' error
@@ -805,13 +805,13 @@ namespace DaldaRen
                         Directory.CreateDirectory(localDirName);
                     }
 
-                    downloaded = 3;
+                    downloadStep = 3;
 
                     var regex = Regex.Match(remoteDownloadPath, @"\.exe|\.dll");
 
                     if (regex.Success)
                     {
-                        downloaded = 4;
+                        downloadStep = 4;
                         System.Console.WriteLine("{0} -> {1}", remoteDownloadPath + ".zip", localDownloadPath + ".zip");
 
                         // delete the local exe/dll we're going to update
@@ -827,7 +827,7 @@ namespace DaldaRen
                         }
 
 
-                        downloaded = 5;
+                        downloadStep = 5;
                         // delete the local .zip file we may have leftover
                         try
                         {
@@ -840,28 +840,28 @@ namespace DaldaRen
                         {
                         }
 
-                        downloaded = 6;
+                        downloadStep = 6;
                         // download the file
                         wc.DownloadFile((remoteDownloadPath + ".zip"), (localDownloadPath + ".zip"));
 
-                        downloaded = 7;
+                        downloadStep = 7;
 
                         if (DaldaRenExe)
                         {
-                            downloaded = 8;
+                            downloadStep = 8;
                             // extract the updated daldaren into the Programs folder
                             ZipFile.ExtractToDirectory("DaldaRen.exe.zip", "Programs");
 
-                            downloaded = 9;
+                            downloadStep = 9;
                             // it gets copied into the root folder on the next start
                         }
                         else
                         {
-                            downloaded = 10;
+                            downloadStep = 10;
                             System.Console.WriteLine("Would extract '{0}' to '{1}'..", localDownloadPath + ".zip", Path.GetDirectoryName(localDownloadPath));
 
 
-                            downloaded = 11;
+                            downloadStep = 11;
                             // extract the file we downloaded
                             string directory = Path.GetDirectoryName(localDownloadPath);
                             if (String.IsNullOrEmpty(directory) || String.IsNullOrWhiteSpace(directory) || directory.Length <= 1)
@@ -869,16 +869,16 @@ namespace DaldaRen
                                 directory = ".";
                             }
 
-                            downloaded = 12;
+                            downloadStep = 12;
                             ZipFile.ExtractToDirectory(localDownloadPath + ".zip", directory);
 
-                            downloaded = 13;
+                            downloadStep = 13;
                             // delete the zip file
                             if (File.Exists((localDownloadPath + ".zip")))
                             {
                                 File.Delete((localDownloadPath + ".zip"));
                             }
-                            downloaded = 14;
+                            downloadStep = 14;
                         }
                     }
                     else
@@ -889,16 +889,16 @@ namespace DaldaRen
                             File.Delete(localDownloadPath);
                         }
 
-                        downloaded = 15;
+                        downloadStep = 15;
                         // download the file
                         wc.DownloadFile(remoteDownloadPath, localDownloadPath);
-                        downloaded = 16;
+                        downloadStep = 16;
                     }
                 }
                 catch (Exception e)
                 {
                     System.Console.WriteLine("Error downloading file: {0}", e.Message);
-                    System.IO.File.AppendAllText("Programs/UpdateLog.txt", String.Format("Error({2}) updating file '{0}': {1}\n", file, e.Message, downloaded));
+                    System.IO.File.AppendAllText("Programs/UpdateLog.txt", String.Format("Error({2}) updating file '{0}': {1}\n", file, e.Message, downloadStep));
                     this.errors += 1;
                 }
             }
