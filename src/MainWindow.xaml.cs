@@ -1178,10 +1178,10 @@ namespace DaldaRen
 
             // see if someone else is running RIK before deleting OUR files when updating
             // if an instance of RIK is running, prompt to close it first.
-            var processes2 = Process.GetProcessesByName("rik");
-            if (processes2.Length > 0)
+            var rikProcesses = Process.GetProcessesByName("rik");
+            if (rikProcesses.Length > 0)
             {
-                foreach (var proc in processes2)
+                foreach (var proc in rikProcesses)
                 {
                     int memUsage = Convert.ToInt32(proc.WorkingSet64 / 1024 / 1024);
                     if (memUsage > 50)
@@ -1193,10 +1193,10 @@ namespace DaldaRen
                             break;
                         }
 
-                        var procs2 = Process.GetProcessesByName("rik");
-                        foreach (var proc2 in procs2)
+                        var rikProcessesToKill = Process.GetProcessesByName("rik");
+                        foreach (var rikProcess in rikProcessesToKill)
                         {
-                            proc2.Kill();
+                            rikProcess.Kill();
                         }
                         break;
                     }
