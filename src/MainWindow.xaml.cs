@@ -904,7 +904,7 @@ namespace DaldaRen
             }
 
             // check again if MD5 of file is valid..
-            MD5 md5_2 = MD5.Create();
+            MD5 md5Check = MD5.Create();
             for (int i = 0; i < list.Count; i++)
             {
                 string file = list[i];
@@ -919,7 +919,7 @@ namespace DaldaRen
                 string localDownloadPath = file;
                 string remoteMD5 = md5[i];
 
-                string localMD5 = this.md5File(localDownloadPath, md5_2);
+                string localMD5 = this.md5File(localDownloadPath, md5Check);
 
                 if (remoteMD5 != localMD5)
                 {
