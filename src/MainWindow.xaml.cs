@@ -717,17 +717,17 @@ namespace DaldaRen
         private bool updateFiles(List<string> list, List<string> md5, int newFiles, double totalData)
         {
             bool DaldaRenExe = false;
-            int count;
+            int size;
 
-            string s = "kb";
+            string unit = "kb";
             if (totalData > 1024)
             {
-                count = Convert.ToInt32((totalData / 1024));
-                s = "mb";
+                size = Convert.ToInt32((totalData / 1024));
+                unit = "mb";
             }
             else
             {
-                count = Convert.ToInt32(totalData);
+                size = Convert.ToInt32(totalData);
             }
 
             if (list.Count == 0)
@@ -742,7 +742,7 @@ namespace DaldaRen
                 return true;
             }
 
-            System.Console.WriteLine("Updating {0} files, {1} are new. In total {2}{3}", list.Count, list.Count - newFiles, count, s);
+            System.Console.WriteLine("Updating {0} files, {1} are new. In total {2}{3}", list.Count, list.Count - newFiles, size, unit);
 
             WebClient wc = new WebClient();
             wc.DownloadProgressChanged += (sender, e) => webProgChanged(e.BytesReceived);
