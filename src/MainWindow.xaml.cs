@@ -1156,8 +1156,6 @@ namespace DaldaRen
                     {
                         sw.Write("DaldaRen has been copied");
                         sw.Flush();
-                        sw.Flush();
-                        sw.Flush();
                         sw.Close();
                     }
                     part = 4;
