@@ -121,7 +121,7 @@ namespace DaldaRen
                         {
                             string currentDir = this.cwd;
                             int lastIndex = currentDir.LastIndexOf('/');
-                            currentDir = lastIndex > (-1) ? currentDir.Substring(0, lastIndex) : currentDir;
+                            currentDir = lastIndex > -1 ? currentDir.Substring(0, lastIndex) : currentDir;
                             string registryDir = o.ToString();
                             registryDir = registryDir.Replace(" \"%1\"", "");
                             registryDir = registryDir.Replace("\"", "");
@@ -132,7 +132,7 @@ namespace DaldaRen
                             Console.WriteLine("Old dir2:" + registryDir);
                             Console.WriteLine("New dir2:" + currentDir);
 
-                            if (registryDir == null || !string.Equals(registryDir.ToString(), currentDir, StringComparison.OrdinalIgnoreCase))
+                            if (registryDir == null || !string.Equals(registryDir, currentDir, StringComparison.OrdinalIgnoreCase))
                             {
                                 Console.WriteLine("Directory mismatch2 ");
                                 msg = $"It seems like you've moved your RIK install location manually(2).\nThe registry values were updated accordingly!\nOld directory: {registryDir}\nNew Directory: {currentDir}";
@@ -722,7 +722,7 @@ namespace DaldaRen
             string unit = "kb";
             if (totalData > 1024)
             {
-                size = Convert.ToInt32((totalData / 1024));
+                size = Convert.ToInt32(totalData / 1024);
                 unit = "mb";
             }
             else
@@ -831,9 +831,9 @@ namespace DaldaRen
                         // delete the local .zip file we may have leftover
                         try
                         {
-                            if (File.Exists((localDownloadPath + ".zip")))
+                            if (File.Exists(localDownloadPath + ".zip"))
                             {
-                                File.Delete((localDownloadPath + ".zip"));
+                                File.Delete(localDownloadPath + ".zip");
                             }
                         }
                         catch (Exception e)
@@ -842,7 +842,7 @@ namespace DaldaRen
 
                         downloadStep = 6;
                         // download the file
-                        wc.DownloadFile((remoteDownloadPath + ".zip"), (localDownloadPath + ".zip"));
+                        wc.DownloadFile(remoteDownloadPath + ".zip", localDownloadPath + ".zip");
 
                         downloadStep = 7;
 
@@ -874,9 +874,9 @@ namespace DaldaRen
 
                             downloadStep = 13;
                             // delete the zip file
-                            if (File.Exists((localDownloadPath + ".zip")))
+                            if (File.Exists(localDownloadPath + ".zip"))
                             {
-                                File.Delete((localDownloadPath + ".zip"));
+                                File.Delete(localDownloadPath + ".zip");
                             }
                             downloadStep = 14;
                         }
@@ -1010,7 +1010,7 @@ namespace DaldaRen
             TimeSpan t = now - this.lastUpdate;
 
             long bytesChanged = bytes - this.lastBytes;
-            long speed = (bytesChanged / t.Seconds);
+            long speed = bytesChanged / t.Seconds;
 
             this.lastBytes = bytes;
             this.lastUpdate = now;
@@ -1023,7 +1023,7 @@ namespace DaldaRen
 
             System.Console.WriteLine("DL Speed: {0}", dlSpeed);
 
-            this.dlSpeed = Convert.ToInt32(Math.Ceiling((double)(speedKB)));
+            this.dlSpeed = Convert.ToInt32(Math.Ceiling((double)speedKB));
         }
 
         private void mw_ContentRendered(object sender, EventArgs e)
@@ -1091,7 +1091,7 @@ namespace DaldaRen
             {
                 foreach (var proc in processes)
                 {
-                    if ((proc.Modules[0].FileName) != Path.Combine(cwd, "DaldaRen.exe"))
+                    if (proc.Modules[0].FileName != Path.Combine(cwd, "DaldaRen.exe"))
                     {
                         proc.Kill();
                     }
