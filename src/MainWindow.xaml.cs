@@ -389,8 +389,7 @@ namespace DaldaRen
             }
             else
             {
-                var t = DateTime.UtcNow - new DateTime(1970, 1, 1);
-                this.updateStartTime = (int)t.TotalSeconds;
+                this.updateStartTime = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             }
 
             int i;
@@ -476,8 +475,7 @@ namespace DaldaRen
             // download the changed files
             bool downloadCompleted = this.updateFiles(downloadList, md5List, newFiles, totalData);
 
-            var t2 = DateTime.UtcNow - new DateTime(1970, 1, 1);
-            int updateEnd = (int)t2.TotalSeconds;
+            int updateEnd = (int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
 
             this.Dispatcher.Invoke(() =>
             {
